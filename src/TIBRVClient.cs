@@ -47,8 +47,7 @@ namespace TIBRVClient
 		private int				senderId	  = 0;
 
 		/// <summary>
-		/// testerType is compared case-sensitively here but case-insensitively in parseConfig, so a
-		/// value like "sender" loads settings yet starts neither mode.
+		/// testerType is compared case-insensitively, as parseConfig does.
 		/// </summary>
 		[STAThread]
 		static void Main(string[] args)
@@ -59,9 +58,9 @@ namespace TIBRVClient
 				tibrvClient = new TIBRVClient();
 				tibrvClient.initializeTester(args);
 				
-				if(tibrvClient.testerType.Equals("SENDER"))
+				if(tibrvClient.testerType.ToUpper().Equals("SENDER"))
 					tibrvClient.startSend();
-				else if (tibrvClient.testerType.Equals("RECEIVER"))
+				else if (tibrvClient.testerType.ToUpper().Equals("RECEIVER"))
 					tibrvClient.startListener();						
 			}
 			catch(Exception e)
@@ -87,7 +86,7 @@ namespace TIBRVClient
 			if(args != null && args.Length > 0) 
 			{
 				startPath  = Application.ExecutablePath;
-				startPath  = startPath.Substring(0, startPath.LastIndexOf("\\"));
+				startPath  = startPath.Substring(0, startPath.LastIndexOf(Path.DirectorySeparatorChar));
 				displayMessage("Environment Path: " + startPath);
 				
 				// SET PARAMETER
@@ -225,7 +224,7 @@ namespace TIBRVClient
 				}
 				else
 				{
-					tibrvConfig = startPath + "\\" + arrParam[0];
+					tibrvConfig = Path.Combine(startPath, arrParam[0]);
 					displayMessage("Config File: " + tibrvConfig);
 				}
 								
@@ -302,7 +301,7 @@ namespace TIBRVClient
 							}
 							else
 							{
-								filePath = Environment.CurrentDirectory + "\\" + message; 
+								filePath = Path.Combine(Environment.CurrentDirectory, message);
 							}
 
 							if(File.Exists(filePath))
