@@ -31,5 +31,20 @@ namespace TIBRVClient.Tests
 			string summary = Directory.GetFiles(Client.ExeDir, "*TIBSender_*.log").SelectMany(File.ReadAllLines).Single(line => line.Contains("APPNAME=" + appName));
 			Assert.Contains("EQPID=EQP01\tSEND=2", summary);
 		}
+
+		[Fact]
+		public void LowerCaseSenderSendsTheFileForItsDurationThenExits()
+		{
+			BlockingCollection<Message> messages = new BlockingCollection<Message>();
+			Client.Listen(SERVICE, "TEST.SEND", messages.Add);
+			string message = Client.WriteFile("EQ=[EQID];TID=[TID]");
+			string config = Client.SenderConfig("DurationTest", "sender", "DURATION", "FILE", message, SERVICE);
+
+			int exitCode;
+			Client.Run("Sender.xml," + config + ",1,7,EQP", out exitCode);
+
+			Assert.Equal("EQ=EQP07;TID=1", Client.Next(messages).GetField("DATA").Value);
+			Assert.Equal(255, exitCode);
+		}
 	}
 }
