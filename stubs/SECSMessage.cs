@@ -47,11 +47,11 @@ namespace BISTel.PeakPerformance.EquipmentInterface.SECS
 			int start = p_position;
 			int formatStart = ++p_position;
 			while(char.IsLetterOrDigit(p_text[p_position])) p_position++;
-			string format = p_text.Substring(formatStart, p_position - formatStart);
+			bool isList = p_text.Substring(formatStart, p_position - formatStart).ToUpper() == "L";
 			if(p_text[p_position] == '[') p_position = p_text.IndexOf(']', p_position) + 1;
 			p_position = SkipSpaces(p_text, p_position);
 
-			if(format.ToUpper() == "L")
+			if(isList)
 			{
 				while(p_text[p_position] == '<')
 				{
@@ -74,7 +74,7 @@ namespace BISTel.PeakPerformance.EquipmentInterface.SECS
 
 			if(p_text[p_position] != '>') throw new FormatException("'>' expected at " + p_position + ": " + p_text);
 			p_position++;
-			if(format.ToUpper() == "L") item.value = p_text.Substring(start, p_position - start);
+			if(isList) item.value = p_text.Substring(start, p_position - start);
 			return item;
 		}
 

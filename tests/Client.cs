@@ -47,6 +47,20 @@ namespace TIBRVClient.Tests
 			return path;
 		}
 
+		public static TIBSender OpenSender(string p_service, string p_subject)
+		{
+			TIBSender sender = new TIBSender();
+			sender.Subject = p_subject;
+			sender.ServiceNo = p_service;
+			sender.FieldName = "DATA";
+			sender.Open();
+			return sender;
+		}
+
+		/// <summary>
+		/// A sender config sending every 100 ms with one integer field SEQ=5: COUNT sends twice,
+		/// DURATION runs for 0 minutes.
+		/// </summary>
 		public static string SenderConfig(string p_appName, string p_testerType, string p_condition, string p_msgType, string p_msg, string p_service)
 		{
 			return WriteFile("<config><application name=\"" + p_appName + "\"/>"

@@ -34,11 +34,7 @@ namespace TIBRVClient.Tests
 				while((line = receiver.StandardOutput.ReadLine()) != null && !line.Contains("TIB/rv Listener Subject: RT.EQP01.REQ")) { }
 				Assert.NotNull(line);
 
-				TIBSender sender = new TIBSender();
-				sender.Subject = "RT.EQP01.REQ";
-				sender.ServiceNo = SERVICE;
-				sender.FieldName = "DATA";
-				sender.Open();
+				TIBSender sender = Client.OpenSender(SERVICE, "RT.EQP01.REQ");
 				sender.Send(Request("EQP01", "M1", "RCP002"));
 				sender.Send(Request("EQP99", "M2", "RCP001"));
 				sender.Send(Request("EQP01", "M3", "NO_SUCH_PPID"));

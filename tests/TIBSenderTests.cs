@@ -19,12 +19,7 @@ namespace TIBRVClient.Tests
 				transport.Send(answer);
 			});
 
-			TIBSender sender = new TIBSender();
-			sender.Subject = "SR.REQ";
-			sender.ServiceNo = SERVICE;
-			sender.FieldName = "DATA";
-			sender.Open();
-			Message reply = sender.SendRequest("PING");
+			Message reply = Client.OpenSender(SERVICE, "SR.REQ").SendRequest("PING");
 
 			Assert.Equal("ANSWER:PING", reply.GetField("DATA").Value);
 		}
