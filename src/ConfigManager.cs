@@ -17,9 +17,9 @@ namespace TIBRVClient
 	{
 		/// <summary>
 		/// Lazily created singleton; the double null check under lockObject lets only one thread
-		/// build and load it.
+		/// build and load it, and it is published only once open() has ended.
 		/// </summary>
-		private static ConfigManager configManager = null;	
+		private static volatile ConfigManager configManager = null;	
 		private static object		 lockObject		= new object();
 
 		private const string		CONFIG_ROOT  = "/config";
@@ -40,15 +40,22 @@ namespace TIBRVClient
 			{
 				lock(lockObject)
 				{
-					// If open() throws, the message box is shown but configManager is already
+					// If open() throws, the message box is shown but configManager is still
 					// assigned, so later calls return an instance with an empty or partial model
 					// table.
 					try
 					{
 						if(configManager == null)
 						{
-							configManager = new ConfigManager();
-							configManager.open();
+							ConfigManager manager = new ConfigManager();
+							try
+							{
+								manager.open();
+							}
+							finally
+							{
+								configManager = manager;
+							}
 						}
 					}
 					catch(Exception exp) 

@@ -111,7 +111,12 @@ namespace TIBRVClient
 					m_DispatchThread = new Thread(new ThreadStart(Dispatch));
 					m_DispatchThread.Start();
 				}
-				catch {}
+				catch
+				{
+					// The failure reaches the caller of Open, after this listener is torn down.
+					this.Dispose();
+					throw;
+				}
 			}
 		}
 		/// <summary>

@@ -190,7 +190,7 @@ namespace TIBRVClient
 
 			// The pause keeps the console output readable before the forced exit.
 			Thread.Sleep(5000);
-			System.Environment.Exit(-1);
+			System.Environment.Exit(0);
 		}
 		
 		/// <summary>
@@ -387,7 +387,18 @@ namespace TIBRVClient
 					traceNo++;
 					relRecipe = recipeManager.getRelatedRecipe(message);
 					if(testerMode.ToUpper().Equals("TRACE"))
-						displayMessage("RECV  : " + getMessageInfo(message));
+					{
+						// A request that is not an Envelop with a Command is traced by its error,
+						// and the dispatch goes on.
+						try
+						{
+							displayMessage("RECV  : " + getMessageInfo(message));
+						}
+						catch(Exception e)
+						{
+							displayMessage("RECV  : " + e.Message);
+						}
+					}
 					
 					if(relRecipe.Trim() != "")
 					{

@@ -2,7 +2,8 @@
 // carries messages between processes on this machine: each transport sends a message as one UDP
 // datagram to 127.255.255.255 on the port given as the service number (7500 when empty) and
 // receives on that port with address reuse, so every transport gets every message, its own too.
-// Subjects match exactly; network and daemon are accepted and not used.
+// Subjects match exactly, and a listener refuses one that is empty or has an empty element; network
+// and daemon are accepted and not used.
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -284,6 +285,7 @@ namespace TIBCO.Rendezvous
 
 		public Listener(Queue p_queue, Transport p_transport, string p_subject, object p_closure)
 		{
+			if(Array.IndexOf(p_subject.Split('.'), "") >= 0) throw new ArgumentException("Invalid subject: \"" + p_subject + "\"");
 			queue = p_queue;
 			transport = p_transport;
 			subject = p_subject;

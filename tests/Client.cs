@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using TIBCO.Rendezvous;
 
 namespace TIBRVClient.Tests
@@ -27,16 +28,16 @@ namespace TIBRVClient.Tests
 		}
 
 		/// <summary>
-		/// Runs the exe to its end and returns what it printed.
+		/// Runs the exe to its end, or kills it after a minute, and returns what it printed.
 		/// </summary>
 		public static string Run(string p_arguments, out int p_exitCode)
 		{
 			using(Process process = Start(p_arguments))
 			{
-				string output = process.StandardOutput.ReadToEnd();
+				Task<string> output = process.StandardOutput.ReadToEndAsync();
 				if(!process.WaitForExit(60000)) process.Kill();
 				p_exitCode = process.ExitCode;
-				return output;
+				return output.Result;
 			}
 		}
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using TIBCO.Rendezvous;
 using Xunit;
 
@@ -59,6 +60,38 @@ namespace TIBRVClient.Tests
 			{
 				receiver.Kill();
 			}
+		}
+
+		[Fact]
+		public void ASecondThreadGetsTheConfigurationOnlyOnceItIsLoaded()
+		{
+			// Configuration.xml is a pipe here, so the first thread waits inside the load until the test writes it.
+			string dir = Path.Combine(Path.GetTempPath(), "tibrvclient-" + Guid.NewGuid().ToString("N"));
+			string pipe = Path.Combine(dir, "Configuration.xml");
+			Directory.CreateDirectory(dir);
+			Process.Start("mkfifo", "\"" + pipe + "\"").WaitForExit();
+			ConfigManager.TRecipe[] recipes = new ConfigManager.TRecipe[2];
+			Thread first = new Thread(delegate() { recipes[0] = ConfigManager.getInstance().getRecipeInfo("EQP01", "7", "25", "RCP002"); });
+			Thread second = new Thread(delegate() { recipes[1] = ConfigManager.getInstance().getRecipeInfo("EQP01", "7", "25", "RCP002"); });
+			string current = System.Environment.CurrentDirectory;
+			System.Environment.CurrentDirectory = dir;
+			try
+			{
+				first.Start();
+				Thread.Sleep(1000);
+				second.Start();
+				Thread.Sleep(1000);
+				File.WriteAllText(pipe, File.ReadAllText(Path.Combine(Client.ExeDir, "Configuration.xml")));
+				first.Join();
+				second.Join();
+			}
+			finally
+			{
+				System.Environment.CurrentDirectory = current;
+			}
+
+			Assert.NotNull(recipes[1]);
+			Assert.Equal("RCP002", recipes[1].PPID);
 		}
 	}
 }

@@ -44,7 +44,7 @@ namespace TIBRVClient.Tests
 			Client.Run("Sender.xml," + config + ",1,7,EQP", out exitCode);
 
 			Assert.Equal("EQ=EQP07;TID=1", Client.Next(messages).GetField("DATA").Value);
-			Assert.Equal(255, exitCode);
+			Assert.Equal(0, exitCode);
 		}
 	}
 }
