@@ -35,7 +35,11 @@ namespace TIBRVClient.Tests
 			using(Process process = Start(p_arguments))
 			{
 				Task<string> output = process.StandardOutput.ReadToEndAsync();
-				if(!process.WaitForExit(60000)) process.Kill();
+				if(!process.WaitForExit(60000))
+				{
+					process.Kill();
+					process.WaitForExit();
+				}
 				p_exitCode = process.ExitCode;
 				return output.Result;
 			}

@@ -65,14 +65,15 @@ namespace TIBRVClient.Tests
 		[Fact]
 		public void ASecondThreadGetsTheConfigurationOnlyOnceItIsLoaded()
 		{
-			// Configuration.xml is a pipe here, so the first thread waits inside the load until the test writes it.
+			// Configuration.xml is a pipe here, so the first thread waits inside the load until the
+			// test writes it.
 			string dir = Path.Combine(Path.GetTempPath(), "tibrvclient-" + Guid.NewGuid().ToString("N"));
 			string pipe = Path.Combine(dir, "Configuration.xml");
 			Directory.CreateDirectory(dir);
 			Process.Start("mkfifo", "\"" + pipe + "\"").WaitForExit();
-			ConfigManager.TRecipe[] recipes = new ConfigManager.TRecipe[2];
-			Thread first = new Thread(delegate() { recipes[0] = ConfigManager.getInstance().getRecipeInfo("EQP01", "7", "25", "RCP002"); });
-			Thread second = new Thread(delegate() { recipes[1] = ConfigManager.getInstance().getRecipeInfo("EQP01", "7", "25", "RCP002"); });
+			ConfigManager.TRecipe recipe = null;
+			Thread first = new Thread(delegate() { ConfigManager.getInstance(); });
+			Thread second = new Thread(delegate() { recipe = ConfigManager.getInstance().getRecipeInfo("EQP01", "7", "25", "RCP002"); });
 			string current = System.Environment.CurrentDirectory;
 			System.Environment.CurrentDirectory = dir;
 			try
@@ -90,8 +91,8 @@ namespace TIBRVClient.Tests
 				System.Environment.CurrentDirectory = current;
 			}
 
-			Assert.NotNull(recipes[1]);
-			Assert.Equal("RCP002", recipes[1].PPID);
+			Assert.NotNull(recipe);
+			Assert.Equal("RCP002", recipe.PPID);
 		}
 	}
 }
