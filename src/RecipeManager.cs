@@ -17,11 +17,7 @@ namespace TIBRVClient
 		/// </summary>
 		public string getRelatedRecipe(String p_message)
 		{
-			String relatedPart = "";
-
-			relatedPart = parsingObberexMsg(p_message);
-				
-			return relatedPart;
+			return parsingObberexMsg(p_message);
 		}				
 		
 		private string parsingObberexMsg(string p_message) // function·Î ºÐ¸®ÇØ¾ßÇÔ.

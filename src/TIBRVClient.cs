@@ -439,7 +439,7 @@ namespace TIBRVClient
 		{
 			// Loads the recipe file before any message arrives, so its error boxes appear at
 			// startup.
-			ConfigManager mgr = ConfigManager.getInstance();
+			ConfigManager.getInstance();
 			initializeTibSender();
 			if(tibListener == null)
 			{
@@ -502,10 +502,7 @@ namespace TIBRVClient
 				XmlDocument xmlDoc = new XmlDocument();
 				xmlDoc.XmlResolver = null;
 				xmlDoc.LoadXml(p_msg);
-				string command = "";			
-				
-				command = xmlDoc.SelectSingleNode("/Envelop/Header/Command").InnerText;
-				return command; 
+				return xmlDoc.SelectSingleNode("/Envelop/Header/Command").InnerText;
 			}
 			else return "";
 		}
