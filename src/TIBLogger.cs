@@ -31,7 +31,7 @@ namespace TIBRVClient
 		private void setLogger(String p_logDir)
 		{				
 			tibLogger = LogExecuter.getLogExecuter();
-			tibLogger.open("TIBSender", p_logDir, (short)40, (short)1, 10485760L, 1024, 30, (short)2);
+			tibLogger.open(TIBSENDER, p_logDir, 40, 1, 10485760L, 1024, 30, 2);
 		}
 		
 		/// <summary>
@@ -58,7 +58,7 @@ namespace TIBRVClient
 		{
 			// 2006-09-04 17:04:34.343
 			String time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
-			tibLogger.write(p_loggerName, time + "\t" + p_logMsg, (short)40);
+			tibLogger.write(p_loggerName, time + "\t" + p_logMsg, 40);
 		}
 	}
 }
