@@ -61,7 +61,7 @@ namespace TIBRVClient
 					catch(Exception exp) 
 					{
 						MessageBox.Show("Exception : " + exp.Message);					
-					};
+					}
 				}
 			}
 
