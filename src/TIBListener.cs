@@ -23,7 +23,7 @@ namespace TIBRVClient
 		
 		private TIBCO.Rendezvous.Queue m_ListenQueue 	 = new TIBCO.Rendezvous.Queue();
 		private Transport m_Transport 	 = null;
-		private Listener m_Listeners 	 = null;
+		private Listener m_Listener 	 = null;
 		private Thread m_DispatchThread	 = null;	
 		
 		private RecipeManager recipeManager = new RecipeManager();
@@ -75,11 +75,11 @@ namespace TIBRVClient
 			}
 			try
 			{
-				if (m_Listeners != null)
+				if (m_Listener != null)
 				{
-					m_Listeners.Queue.Destroy();
-					m_Listeners.Transport.Destroy();
-					m_Listeners.Destroy();
+					m_Listener.Queue.Destroy();
+					m_Listener.Transport.Destroy();
+					m_Listener.Destroy();
 				}
 			}
 			catch{}
@@ -102,12 +102,12 @@ namespace TIBRVClient
 		{
 			// Guard against creating a second listener and dispatch thread if Open is called
 			// twice.
-			if ( (this.subject != null) && (m_Listeners == null) ) 
+			if ( (this.subject != null) && (m_Listener == null) ) 
 			{
 				try
 				{
-					m_Listeners = new Listener(m_ListenQueue, m_Transport, this.subject, null);					
-					m_Listeners.MessageReceived += new MessageReceivedEventHandler(OnMessageReceived);
+					m_Listener = new Listener(m_ListenQueue, m_Transport, this.subject, null);					
+					m_Listener.MessageReceived += new MessageReceivedEventHandler(OnMessageReceived);
 					m_DispatchThread = new Thread(new ThreadStart(Dispatch));
 					m_DispatchThread.Start();
 				}
@@ -183,12 +183,12 @@ namespace TIBRVClient
 
 			try
 			{
-				if (m_Listeners != null) 
+				if (m_Listener != null) 
 				{
-					m_Listeners.Destroy();
-					m_Listeners = null;
+					m_Listener.Destroy();
+					m_Listener = null;
 				}
-				m_Listeners = null;
+				m_Listener = null;
 			}
 			catch(Exception e)
 			{ 
